@@ -1,3 +1,4 @@
+using FactoryManager.UI;
 using UnityEngine;
 
 namespace FactoryManager

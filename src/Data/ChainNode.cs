@@ -4,11 +4,6 @@ using Mafi.Core.Products;
 
 namespace FactoryManager.Data;
 
-/// <summary>
-/// Product nodes carry a product and rate; Machine nodes carry a machine, binding and count.
-/// </summary>
-public enum ChainNodeType { Product, Machine }
-
 public class ChainMachineNode
 {
     public MachineProto Machine { get; }

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using Mafi;
 using Mafi.Collections;
 using Mafi.Core.Economy;
@@ -223,6 +224,17 @@ namespace FactoryManager.Data
         public double SecondsPerCycle { get; }
         public ProductInputEntry[] Inputs { get; }
         public ProductOutputEntry[] Outputs { get; }
+
+        public RecipeEntry(RecipeProto recipe, Duration duration, int multiplier)
+        {
+            Proto = recipe;
+            DurationTicks = duration.Ticks;
+            Multiplier = multiplier;
+            // 600 ticks per minute, so 10 per second.
+            SecondsPerCycle = DurationTicks / 10.0;
+            Inputs = recipe.AllUserVisibleInputs.Select(i => new ProductInputEntry(i.Product, i.Quantity.Value)).ToArray();
+            Outputs = recipe.AllUserVisibleOutputs.Select(o => new ProductOutputEntry(o.Product, o.Quantity.Value)).ToArray();
+        }
 
         /// <summary>
         /// Depends on SecondsPerCycle being non-zero; a zero value gives infinity or NaN.

@@ -206,9 +206,9 @@ internal class PlanItem
             machRow.Add(new Icon(method.Machine).Size(22.px()));
 
             string name = method.Machine.Strings.Name.ToString();
-            // The source counter and cycle button refer to the root product's sources, yet they
-            // appear on the machine rows at every depth.
-            if (AvailableSources != null && AvailableSources.Count > 1)
+            // The source counter and cycle button refer to the root product's sources, so they
+            // appear on the root's machine rows only.
+            if (depth == 0 && AvailableSources != null && AvailableSources.Count > 1)
             {
                 name += $" [{_selectedSourceIndex + 1}/{AvailableSources.Count}]";
                 var cycleBtn = new ButtonIcon(Button.IconOnly, "Assets/Unity/UserInterface/General/ArrowDown.svg", null);

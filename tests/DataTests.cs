@@ -49,9 +49,9 @@ public class DataTests
         var a = new ProductProto("A", "A");
         var b = new ProductProto("B", "B");
         _world.Add(p);
-        _world.Add(a, b, MadeFrom(a, b), MadeFrom(b, a));
+        _world.Add(a, b, Host.MadeFrom(a, b), Host.MadeFrom(b, a));
         for (int i = 0; i < 11; i++)
-            _world.Add(MadeFrom(p[i], p[i + 1]));
+            _world.Add(Host.MadeFrom(p[i], p[i + 1]));
         var calculator = Resolve<ChainCalculator>();
 
         var node = calculator.Calculate(p[0], 10).Root;
@@ -64,10 +64,6 @@ public class DataTests
         Assert.NotEmpty(bNode.ProductionMethods);
         Assert.Empty(Assert.Single(bNode.Children).ProductionMethods);
     }
-
-    private static MachineProto MadeFrom(ProductProto output, ProductProto input, string machineId = null) =>
-        Program.Machine(machineId ?? "Make" + output.Id.Value, "", 60, 0, 1, 0,
-            Program.Recipe("Make" + output.Id.Value, new[] { (input, 1) }, (output, 1)));
 
     [Fact]
     public void PlanMergesTheSameMachineAndRecipeAndTotalsIt()
@@ -112,7 +108,7 @@ public class DataTests
     [Fact]
     public void CatalogKeepsBuildableMachinesWithTheirRecipeRates()
     {
-        var locked = MadeFrom(Product("Iron"), Product("IronOre"));
+        var locked = Host.MadeFrom(Product("Iron"), Product("IronOre"));
         locked.CannotBeBuiltByPlayer = true;
         _world.Add(locked, new MachineProto("Idle", "Idle"));
         var data = Resolve<FactoryDataService>();
@@ -133,7 +129,7 @@ public class DataTests
     public void EachMachineTakesTheFirstMatchingCategory()
     {
         MachineProto Make(string id, string input, string output) =>
-            MadeFrom(new ProductProto(output, output), new ProductProto(input, input), id);
+            Host.MadeFrom(new ProductProto(output, output), new ProductProto(input, input), id);
         _world.Add(
             Make("Smelter", "CopperOre", "MoltenCopper"),
             Make("Mixer", "Wheat", "Fuel"),

@@ -4,8 +4,10 @@ using FactoryManager;
 using FactoryManager.UI;
 using Mafi;
 using Mafi.Core;
+using Mafi.Core.Factory.Machines;
 using Mafi.Core.Game;
 using Mafi.Core.Mods;
+using Mafi.Core.Products;
 using Mafi.Core.Prototypes;
 using Mafi.Localization;
 using Mafi.Unity.UiToolkit.Component;
@@ -34,6 +36,13 @@ internal static class Host
 
     public static T Find<T>(this UiComponent root, string text) where T : UiComponent =>
         root.All().OfType<T>().First(c => c.Display == text);
+
+    /// <summary>A machine named by its id that makes one output from one input each second.</summary>
+    public static MachineProto MadeFrom(ProductProto output, ProductProto input, string machineId = null)
+    {
+        var id = machineId ?? "Make" + output.Id.Value;
+        return Program.Machine(id, id, 60, 0, 1, 0, Program.Recipe(id, new[] { (input, 1) }, (output, 1)));
+    }
 
     public static T Get<T>(this ProtosDb protos, string id) where T : Proto =>
         protos.All<T>().Single(p => p.Id.Value == id);

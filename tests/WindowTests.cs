@@ -18,6 +18,8 @@ public class WindowTests
     private static string[] ListedProducts(FactoryManagerWindow window) =>
         window.All().OfType<ButtonIconText>().Select(b => b.Display).ToArray();
 
+    private static TextField SearchBox(FactoryManagerWindow window) => window.All().OfType<TextField>().First();
+
     private static TextField RateField(FactoryManagerWindow window) =>
         window.All().OfType<TextField>().Skip(1).First();
 
@@ -51,7 +53,7 @@ public class WindowTests
         Assert.False(Controller.IsActive);
 
         Input.RunFrame(KeyCode.RightControl, KeyCode.F);
-        Controller.Window.All().OfType<TextField>().First().PressEscape();
+        SearchBox(Controller.Window).PressEscape();
         Assert.False(Controller.IsActive);
         Input.RunFrame(KeyCode.LeftControl, KeyCode.F);
         Assert.True(Controller.IsActive);
@@ -62,8 +64,7 @@ public class WindowTests
     {
         var world = Program.CreateWorld();
         var heat = new VirtualProductProto("Heat", "Heat");
-        world.Add(heat, Program.Machine("Boiler", "Boiler", 10, 0, 1, 0,
-            Program.Recipe("Burning", new[] { (world.Get<ProductProto>("Coal"), 1) }, (heat, 1))));
+        world.Add(heat, Host.MadeFrom(heat, world.Get<ProductProto>("Coal")));
 
         Assert.Equal(new[] { "[Iron]", "[Slag]", "[Steel]" }, ListedProducts(Host.OpenWindow(world)));
     }
@@ -72,7 +73,7 @@ public class WindowTests
     public void SearchFiltersOnIdOrNameAndSaysWhenNothingMatches()
     {
         var window = Host.OpenWindow();
-        var search = window.All().OfType<TextField>().First();
+        var search = SearchBox(window);
 
         search.Type("slag");
         Assert.Equal(new[] { "[Slag]" }, ListedProducts(window));
@@ -90,10 +91,9 @@ public class WindowTests
     {
         var world = Program.CreateWorld();
         var plate = new ProductProto("SteelPlate", "高级钢板");
-        world.Add(plate, Program.Machine("PlateMill", "Plate Mill", 30, 100, 2, 0,
-            Program.Recipe("Rolling", new[] { (world.Get<ProductProto>("Steel"), 1) }, (plate, 1))));
+        world.Add(plate, Host.MadeFrom(plate, world.Get<ProductProto>("Steel")));
         var window = Host.OpenWindow(world);
-        var search = window.All().OfType<TextField>().First();
+        var search = SearchBox(window);
 
         foreach (var query in new[] { "gjgb", "GJGB", "jg" })
         {
@@ -141,8 +141,7 @@ public class WindowTests
     public void CyclingSwitchesTheRootSourceAndWrapsAround()
     {
         var world = Program.CreateWorld();
-        world.Add(Program.Machine("SteelMill", "Steel Mill", 30, 300, 3, 1,
-            Program.Recipe("SteelMilling", new[] { (world.Get<ProductProto>("Iron"), 1) }, (world.Get<ProductProto>("Steel"), 1))));
+        world.Add(Host.MadeFrom(world.Get<ProductProto>("Steel"), world.Get<ProductProto>("Iron"), "SteelMill"));
         var window = Host.OpenWindow(world);
         window.Find<ButtonIconText>("[Steel]").Click();
 
@@ -150,7 +149,7 @@ public class WindowTests
         Assert.Contains("[ArrowDown] Oxygen Converter [1/2]  x6", window.Print());
         Assert.Contains("{BlastFurnace} Blast Furnace  x4", window.Print());
         window.Find<ButtonIcon>("[ArrowDown]").Click();
-        Assert.Contains("[ArrowDown] Steel Mill [2/2]  x3", window.Print());
+        Assert.Contains("[ArrowDown] SteelMill [2/2]  x6", window.Print());
         window.Find<ButtonIcon>("[ArrowDown]").Click();
         Assert.Contains("Oxygen Converter [1/2]", window.Print());
     }

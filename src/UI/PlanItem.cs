@@ -252,11 +252,10 @@ internal class PlanItem
             string power = method.Machine.ConsumedPowerPerTick.IsNotZero ? method.Machine.ConsumedPowerPerTick.Format().ToString() : "0 W";
             infoRow.Add(new Label(new LocStrFormatted($"{power} | {method.Machine.Costs.Workers} workers")));
             parent.Add(infoRow);
-
-            // The children are rendered once for each production method, so a node with two
-            // methods draws its subtree twice.
-            foreach (var child in node.Children)
-                RenderChain(child, parent, depth + 2);
         }
+
+        // The children are rendered once, after all of the node's production methods.
+        foreach (var child in node.Children)
+            RenderChain(child, parent, depth + 2);
     }
 }

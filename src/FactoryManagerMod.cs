@@ -51,7 +51,7 @@ namespace FactoryManager
                 ModTranslation.Initialize(Manifest.RootDirectoryPath);
                 
                 // 解析 Controller 单例（由 DI 自动构造）
-                var controller = resolver.Resolve<FactoryManagerWindow.Controller>();
+                resolver.Resolve<FactoryManagerWindow.Controller>();
                 
                 // 启动快捷键运行时（Ctrl+F）
                 FactoryManagerRuntime.Start();

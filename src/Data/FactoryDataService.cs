@@ -40,8 +40,7 @@ namespace FactoryManager.Data
 
             // Only machines the player can build and that have at least one recipe are kept;
             // anything else never gets an entry or a category.
-            var allMachines = _protosDb.All<MachineProto>();
-            foreach (var machine in allMachines)
+            foreach (var machine in _protosDb.All<MachineProto>())
             {
                 if (machine == null || machine.CannotBeBuiltByPlayer) continue;
                 if (machine.Recipes.Count == 0) continue;

@@ -37,8 +37,7 @@ namespace FactoryManager.Data
             AllMachines.Clear();
             AllActiveProducts.Clear();
 
-            var allMachines = _protosDb.All<MachineProto>();
-            foreach (var machine in allMachines)
+            foreach (var machine in _protosDb.All<MachineProto>())
             {
                 // Same filter as FactoryDataService, so both services list the same machines.
                 if (machine == null || machine.CannotBeBuiltByPlayer) continue;
@@ -46,8 +45,7 @@ namespace FactoryManager.Data
 
                 AllMachines.Add(machine);
 
-                var bindings = machine.RecipeBindings;
-                foreach (var binding in bindings.AsEnumerable())
+                foreach (var binding in machine.RecipeBindings.AsEnumerable())
                 {
                     var recipe = binding.Recipe;
                     foreach (var input in recipe.AllUserVisibleInputs)

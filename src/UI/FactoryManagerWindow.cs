@@ -164,12 +164,11 @@ namespace FactoryManager.UI
                 }
 
                 // Each button's closure captures its own product.
-                var localProduct = product;
                 var btn = new ButtonIconText(
                     Button.General,
                     product,
                     product.Strings.Name);
-                btn.OnClick(() => AddToPlan(localProduct));
+                btn.OnClick(() => AddToPlan(product));
                 _entriesList.Add(btn);
                 shown++;
             }

@@ -227,7 +227,6 @@ internal class PlanItem
             try
             {
                 var recipe = method.Binding.ToRecipeForUi();
-                var methodLocal = method;
                 var recipeUi = new StaticRecipeUi(recipe,
                     _ => _onProductClickDefault(node.Product),
                     true, null, true);

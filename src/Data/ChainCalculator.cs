@@ -49,7 +49,7 @@ public class ChainSummary
 }
 
 [GlobalDependency(RegistrationMode.AsSelf)]
-public partial class ChainCalculator
+public class ChainCalculator
 {
     private readonly ProductDatabase _productDb;
     /// <summary>

@@ -6,6 +6,7 @@ using Mafi.Core.Economy;
 using Mafi.Core.Factory.Machines;
 using Mafi.Core.Factory.Recipes;
 using Mafi.Core.Maintenance;
+using Mafi.Core.Products;
 using Mafi.Core.Prototypes;
 
 namespace FactoryManager.Data
@@ -248,9 +249,9 @@ namespace FactoryManager.Data
 
     public class ProductInputEntry
     {
-        public Mafi.Core.Products.ProductProto Product { get; }
+        public ProductProto Product { get; }
         public int Quantity { get; }
-        public ProductInputEntry(Mafi.Core.Products.ProductProto product, int quantity)
+        public ProductInputEntry(ProductProto product, int quantity)
         {
             Product = product;
             Quantity = quantity;
@@ -259,9 +260,9 @@ namespace FactoryManager.Data
 
     public class ProductOutputEntry
     {
-        public Mafi.Core.Products.ProductProto Product { get; }
+        public ProductProto Product { get; }
         public int Quantity { get; }
-        public ProductOutputEntry(Mafi.Core.Products.ProductProto product, int quantity)
+        public ProductOutputEntry(ProductProto product, int quantity)
         {
             Product = product;
             Quantity = quantity;

@@ -111,9 +111,9 @@ namespace FactoryManager.Data
     public class ProductionSource
     {
         public MachineProto Machine { get; }
-        public Mafi.Core.Factory.Machines.MachineRecipeBinding Binding { get; }
+        public MachineRecipeBinding Binding { get; }
 
-        public ProductionSource(MachineProto machine, Mafi.Core.Factory.Machines.MachineRecipeBinding binding)
+        public ProductionSource(MachineProto machine, MachineRecipeBinding binding)
         {
             Machine = machine;
             Binding = binding;

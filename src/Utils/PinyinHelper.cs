@@ -77,7 +77,7 @@ namespace FactoryManager.Utils
 
                 var result = method.Invoke(null, new object[] { text });
                 var initials = result as string;
-                return string.IsNullOrEmpty(initials) ? string.Empty : initials!.ToLowerInvariant();
+                return string.IsNullOrEmpty(initials) ? string.Empty : initials.ToLowerInvariant();
             }
             catch
             {
